@@ -532,7 +532,7 @@ namespace GifPageTurnEffect
             {
                 var fileNames = appStore.GetFileNames();
 
-                IsolatedStorageFileStream AppData = new IsolatedStorageFileStream("Data.txt", System.IO.FileMode.Open, appStore);
+                IsolatedStorageFileStream AppData = new IsolatedStorageFileStream("Data.txt", System.IO.FileMode.OpenOrCreate, appStore);
 
                 StreamReader stream = new StreamReader(AppData);
                 String message = stream.ReadToEnd();

@@ -1,14 +1,10 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Ink;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
 using System.Windows.Shapes;
 using System.Windows.Media.Imaging;
 using System.Collections.ObjectModel;
-using System.Windows.Controls.Primitives;
-using System.Windows.Interop;
 using System.Windows.Browser;
 
 namespace gifenc
