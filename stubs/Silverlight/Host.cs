@@ -62,10 +62,11 @@ namespace Silverlight
             Pump(() => _pending > 0 || Queue.Count > 0);
         }
 
-        /// <summary>Runs one command, then lets the calls that it started finish.</summary>
+        /// <summary>Waits until no web request or queued call is pending, runs one command, and waits again.</summary>
         public static void Do(string line)
         {
             string[] words = line.Trim().Split(' ');
+            Pump(() => _pending > 0 || Queue.Count > 0);
             Run(() => Command(words[0], words.Skip(1).ToArray()));
             Pump(() => _pending > 0 || Queue.Count > 0);
         }
