@@ -1,10 +1,11 @@
 // Stand-in for the Silverlight plug-in runtime: the elements and controls that the project uses, with the
-// members that it calls. Layout is not computed; the renderer (Media.cs) draws Canvas, Image and Rectangle.
+// members that it calls. Layout is not computed; WriteableBitmap draws Canvas, Image and Rectangle.
 using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.IO;
+using System.Linq;
 using System.Windows.Browser;
 using System.Windows.Input;
 using System.Windows.Media;
@@ -25,29 +26,24 @@ namespace System.Windows
     {
         private readonly Dictionary<DependencyProperty, object> _values = new Dictionary<DependencyProperty, object>();
 
-        public void SetValue(DependencyProperty property, object value) { _values[property] = value; }
-
-        public object GetValue(DependencyProperty property)
-        {
-            return _values.TryGetValue(property, out object value) ? value : null;
-        }
+        public void SetValue(DependencyProperty property, object value) => _values[property] = value;
+        public object GetValue(DependencyProperty property) => _values.GetValueOrDefault(property);
     }
 
     public abstract class UIElement : DependencyObject
     {
+        internal UIElement Parent;
         public Visibility Visibility { get; set; }
         public Transform RenderTransform { get; set; }
         public event MouseButtonEventHandler MouseLeftButtonUp;
-        internal UIElement Parent;
 
-        internal void RaiseMouseLeftButtonUp() { MouseLeftButtonUp?.Invoke(this, new MouseButtonEventArgs()); }
+        internal void RaiseMouseLeftButtonUp() => MouseLeftButtonUp?.Invoke(this, new MouseButtonEventArgs());
     }
 
     public abstract class FrameworkElement : UIElement
     {
         private object _dataContext;
         internal Dictionary<string, object> Names;
-
         public string Name { get; set; }
         public double Width { get; set; } = double.NaN;
         public double Height { get; set; } = double.NaN;
@@ -56,7 +52,7 @@ namespace System.Windows
         /// <summary>Inherited from the parent when not set; setting it refreshes the bindings.</summary>
         public object DataContext
         {
-            get { return _dataContext ?? (Parent as FrameworkElement)?.DataContext; }
+            get => _dataContext ?? (Parent as FrameworkElement)?.DataContext;
             set { _dataContext = value; Binding.RefreshAll(); }
         }
 
@@ -68,7 +64,7 @@ namespace System.Windows
             return null;
         }
 
-        internal void RaiseLoaded() { Loaded?.Invoke(this, new RoutedEventArgs()); }
+        internal void RaiseLoaded() => Loaded?.Invoke(this, new RoutedEventArgs());
     }
 }
 
@@ -112,9 +108,8 @@ namespace System.Windows.Controls
 
     public class Canvas : Panel
     {
-        public static readonly DependencyProperty LeftProperty = new DependencyProperty();
-        public static readonly DependencyProperty TopProperty = new DependencyProperty();
-        public static readonly DependencyProperty ZIndexProperty = new DependencyProperty();
+        public static readonly DependencyProperty LeftProperty = new DependencyProperty(), TopProperty = new DependencyProperty(),
+            ZIndexProperty = new DependencyProperty();
     }
 
     public class Grid : Panel { }
@@ -125,11 +120,7 @@ namespace System.Windows.Controls
     {
         private UIElement _child;
 
-        public UIElement Child
-        {
-            get { return _child; }
-            set { _child = value; value.Parent = this; }
-        }
+        public UIElement Child { get => _child; set { _child = value; value.Parent = this; } }
     }
 
     public class Control : FrameworkElement { }
@@ -138,11 +129,7 @@ namespace System.Windows.Controls
     {
         private object _content;
 
-        public object Content
-        {
-            get { return _content; }
-            set { _content = value; if (value is UIElement element) element.Parent = this; }
-        }
+        public object Content { get => _content; set { _content = value; if (value is UIElement e) e.Parent = this; } }
     }
 
     public class UserControl : ContentControl { }
@@ -157,11 +144,7 @@ namespace System.Windows.Controls
         private string _text = "";
 
         /// <summary>A TwoWay binding writes its source when the text changes.</summary>
-        public string Text
-        {
-            get { return _text; }
-            set { _text = value ?? ""; Binding.WriteBack(this); }
-        }
+        public string Text { get => _text; set { _text = value ?? ""; Binding.WriteBack(this); } }
     }
 
     public class PasswordBox : Control
@@ -175,21 +158,20 @@ namespace System.Windows.Controls
         public Stretch Stretch { get; set; }
     }
 
-    /// <summary>The page that it shows is not drawn: its address is its state.</summary>
+    /// <summary>The page is not drawn: its address is its state.</summary>
     public class WebBrowser : FrameworkElement
     {
         public Uri Source { get; set; }
 
-        public void Navigate(Uri uri) { Source = uri; }
+        public void Navigate(Uri uri) => Source = uri;
     }
 
     public abstract class ButtonBase : ContentControl
     {
         public event RoutedEventHandler Click;
 
-        protected virtual void OnClick() { Click?.Invoke(this, new RoutedEventArgs()); }
-
-        internal void PerformClick() { OnClick(); }
+        protected virtual void OnClick() => Click?.Invoke(this, new RoutedEventArgs());
+        internal void PerformClick() => OnClick();
     }
 
     public class Button : ButtonBase { }
@@ -220,40 +202,31 @@ namespace System.Windows.Controls
     {
         private IEnumerable _itemsSource;
         private object _selectedItem;
-
         public string DisplayMemberPath { get; set; }
         public event SelectionChangedEventHandler SelectionChanged;
 
         /// <summary>When the selected item leaves the source, the selection clears.</summary>
         public IEnumerable ItemsSource
         {
-            get { return _itemsSource; }
+            get => _itemsSource;
             set
             {
                 if (_itemsSource is INotifyCollectionChanged old)
                     old.CollectionChanged -= ItemsChanged;
-                _itemsSource = value;
-                if (value is INotifyCollectionChanged source)
+                if ((_itemsSource = value) is INotifyCollectionChanged source)
                     source.CollectionChanged += ItemsChanged;
             }
         }
 
-        public IList Items
-        {
-            get { return _itemsSource as IList ?? new object[0]; }
-        }
+        public IList Items => _itemsSource as IList ?? new object[0];
 
         public object SelectedItem
         {
-            get { return _selectedItem; }
+            get => _selectedItem;
             set { _selectedItem = value; SelectionChanged?.Invoke(this, new SelectionChangedEventArgs()); }
         }
 
-        public int SelectedIndex
-        {
-            get { return Items.IndexOf(_selectedItem); }
-            set { SelectedItem = value < 0 ? null : Items[value]; }
-        }
+        public int SelectedIndex { get => Items.IndexOf(_selectedItem); set => SelectedItem = value < 0 ? null : Items[value]; }
 
         private void ItemsChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
@@ -265,16 +238,10 @@ namespace System.Windows.Controls
     public class ChildWindow : ContentControl
     {
         private bool? _dialogResult;
-
-        public string Title { get; set; }
         public event EventHandler Closed;
 
         /// <summary>Setting it closes the window, as in Silverlight.</summary>
-        public bool? DialogResult
-        {
-            get { return _dialogResult; }
-            set { _dialogResult = value; Close(); }
-        }
+        public bool? DialogResult { get => _dialogResult; set { _dialogResult = value; Close(); } }
 
         public void Show()
         {
@@ -301,27 +268,19 @@ namespace System.Windows.Controls
 
         public bool? ShowDialog()
         {
-            string[] paths = Host.TakeAnswers();
-            Files = Array.ConvertAll(paths, path => new FileInfo(path));
-            return paths.Length > 0;
+            Files = Array.ConvertAll(Host.TakeAnswers(), path => new FileInfo(path));
+            return ((FileInfo[])Files).Length > 0;
         }
     }
 
     public class SaveFileDialog
     {
         private string _path;
-
         public string DefaultExt { get; set; }
         public string Filter { get; set; }
         public int FilterIndex { get; set; }
 
-        public bool? ShowDialog()
-        {
-            string[] paths = Host.TakeAnswers();
-            _path = paths.Length > 0 ? paths[0] : null;
-            return _path != null;
-        }
-
-        public Stream OpenFile() { return new FileStream(_path, FileMode.Create, FileAccess.ReadWrite); }
+        public bool? ShowDialog() => (_path = Host.TakeAnswers().FirstOrDefault()) != null;
+        public Stream OpenFile() => new FileStream(_path, FileMode.Create, FileAccess.ReadWrite);
     }
 }

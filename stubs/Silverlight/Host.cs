@@ -91,7 +91,7 @@ namespace Silverlight
                 Pump(() => DateTime.Now < end);
             }
             else if (element == null)
-                Print(args.Length > 0 ? "no element " + args[0] : "commands: show, click NAME [PATH...], type NAME TEXT, check NAME, select NAME INDEX, save NAME FILE.png, wait SECONDS");
+                Print("no element " + string.Join(" ", args.Take(1)));
             else if (command == "click")
             {
                 _answers = args.Skip(1).ToArray();
@@ -141,7 +141,6 @@ namespace Silverlight
                     string state = e switch
                     {
                         TextBox t => t.Text,
-                        TextBlock t => t.Text,
                         PasswordBox p => new string('*', p.Password.Length),
                         CheckBox c => c.IsChecked == true ? "checked" : "unchecked",
                         ListBox l => "[" + string.Join(", ", l.Items.Cast<object>().Select(i => l.DisplayMemberPath == null ? i : i.GetType().GetProperty(l.DisplayMemberPath).GetValue(i))) + "] selected " + l.SelectedIndex,

@@ -58,14 +58,9 @@ namespace System.Windows.Media
     public class ScaleTransform : Transform
     {
         public double ScaleX { get; set; } = 1;
-        public double ScaleY { get; set; } = 1;
         public double CenterX { get; set; }
-        public double CenterY { get; set; }
 
-        internal override double[] Matrix
-        {
-            get { return new[] { ScaleX, ScaleY, CenterX * (1 - ScaleX), CenterY * (1 - ScaleY) }; }
-        }
+        internal override double[] Matrix { get { return new[] { ScaleX, 1, CenterX * (1 - ScaleX), 0 }; } }
     }
 }
 
