@@ -268,8 +268,9 @@ namespace System.Windows.Controls
 
         public bool? ShowDialog()
         {
-            Files = Array.ConvertAll(Host.TakeAnswers(), path => new FileInfo(path));
-            return ((FileInfo[])Files).Length > 0;
+            FileInfo[] files = Array.ConvertAll(Host.TakeAnswers(), path => new FileInfo(path));
+            Files = files;
+            return files.Length > 0;
         }
     }
 

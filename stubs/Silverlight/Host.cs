@@ -59,16 +59,16 @@ namespace Silverlight
                 app.RaiseStartup();
                 (app.RootVisual as FrameworkElement)?.RaiseLoaded();
             });
-            Pump(() => _pending > 0 || Queue.Count > 0);
+            WaitIdle();
         }
 
         /// <summary>Waits until no web request or queued call is pending, runs one command, and waits again.</summary>
         public static void Do(string line)
         {
             string[] words = line.Trim().Split(' ');
-            Pump(() => _pending > 0 || Queue.Count > 0);
+            WaitIdle();
             Run(() => Command(words[0], words.Skip(1).ToArray()));
-            Pump(() => _pending > 0 || Queue.Count > 0);
+            WaitIdle();
         }
 
         internal static void Print(string text) { Out.WriteLine(text); }
@@ -152,6 +152,9 @@ namespace Silverlight
                     Print(pair.Key + " " + e.GetType().Name + (e.Visibility == Visibility.Collapsed ? " (collapsed)" : "") + ": " + state);
                 }
         }
+
+        /// <summary>Runs queued calls until no web request or queued call is pending.</summary>
+        private static void WaitIdle() { Pump(() => _pending > 0 || Queue.Count > 0); }
 
         /// <summary>Runs queued calls and due timer ticks while the condition holds.</summary>
         private static void Pump(Func<bool> condition)
