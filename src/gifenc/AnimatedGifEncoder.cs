@@ -205,11 +205,12 @@ namespace NGif
             if (bitCount > 0)
                 block.Add((byte)bits);
 
-            for (int start = 0; start < block.Count; start += 255)
+            byte[] data = block.ToArray();
+            for (int start = 0; start < data.Length; start += 255)
             {
-                int count = Math.Min(255, block.Count - start);
+                int count = Math.Min(255, data.Length - start);
                 _out.WriteByte((byte)count);
-                _out.Write(block.ToArray(), start, count);
+                _out.Write(data, start, count);
             }
             _out.WriteByte(0);
         }

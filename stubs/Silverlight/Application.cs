@@ -1,6 +1,5 @@
 // Stand-in for the Silverlight plug-in runtime: the application, its UI thread's dispatcher and timers,
 // the browser bridge and the message box. What the browser would show is printed by the host.
-using System.Collections.Generic;
 using System.Windows.Threading;
 using Silverlight;
 
