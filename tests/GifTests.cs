@@ -18,7 +18,7 @@ namespace GifPageTurnEffect.Tests
         public void GenerateTurnsEachPictureOntoTheNextAndTheLastOntoTheFirst()
         {
             string red = Session.Picture("turn-red.png", 320, 240, (x, y) => 0xFF0000FFu);
-            string blue = Session.Picture("turn-blue.png", 320, 240, (x, y) => 0x0000FFFFu);
+            string blue = Session.Picture("turn-blue.png", 300, 240, (x, y) => 0x0000FFFFu);
             string gif = Path.Combine(Session.Folder, "turn.gif");
             using (var session = new Session(credentials: SignedIn))
                 session.Do("click btnAdd " + red + " " + blue + "\nclick btnGenerate " + gif);
@@ -36,6 +36,7 @@ namespace GifPageTurnEffect.Tests
             Assert.Equal(0x0000FFFFu, Session.Pixel(frames[5], 150, 120)); // the back comes down from the spine
             Assert.Equal(0x0000FFFFu, Session.Pixel(frames[5], 300, 120)); // the front is over
             Assert.Equal(0x0000FFFFu, Session.Pixel(frames[9], 10, 120));
+            Assert.Equal(0x000000FFu, Session.Pixel(frames[10], 5, 120)); // narrower than the output: fitted, black beside it
             Assert.Equal(0xFF0000FFu, Session.Pixel(frames[19], 100, 120));
             Assert.Equal(0xFF0000FFu, Session.Pixel(frames[19], 300, 120));
         }

@@ -85,14 +85,18 @@ namespace GifPageTurnEffect.Tests
         public void PreviewFitsAndCentresThePicture()
         {
             string big = Session.Picture("big.png", 1000, 500, (x, y) => x < 500 ? 0xFF0000FFu : 0x0000FFFFu);
-            string preview = Path.Combine(Session.Folder, "preview.png");
+            string square = Session.Picture("square.png", 1000, 900, (x, y) => 0xFF0000FFu);
+            string preview = Path.Combine(Session.Folder, "preview.png"), preview2 = Path.Combine(Session.Folder, "preview2.png");
             using (var session = new Session())
-                Assert.Contains("imageShow Image: 800x600", session.Do("click btnAdd " + big + "\nselect lbSrcImages 0\nsave imageShow " + preview + "\nshow"));
+                Assert.Contains("imageShow Image: 800x600", session.Do("click btnAdd " + big + " " + square + "\nselect lbSrcImages 0\nsave imageShow " + preview + "\nshow\nselect lbSrcImages 1\nsave imageShow " + preview2));
             ImageResult image = ImageResult.FromMemory(File.ReadAllBytes(preview), ColorComponents.RedGreenBlueAlpha);
             Assert.Equal(0u, Session.Pixel(image, 400, 99));
             Assert.Equal(0xFF0000FFu, Session.Pixel(image, 0, 100));
             Assert.Equal(0x0000FFFFu, Session.Pixel(image, 799, 499));
             Assert.Equal(0u, Session.Pixel(image, 400, 500));
+            image = ImageResult.FromMemory(File.ReadAllBytes(preview2), ColorComponents.RedGreenBlueAlpha);
+            Assert.Equal(0u, Session.Pixel(image, 60, 300)); // fitted by its height, not cropped
+            Assert.Equal(0xFF0000FFu, Session.Pixel(image, 400, 599));
         }
 
         [Fact]

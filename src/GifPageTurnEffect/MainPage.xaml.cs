@@ -333,7 +333,7 @@ namespace GifPageTurnEffect
                 }
                 else if (bmpWidth >= 800 && bmpHeight >= 600)
                 {
-                    if (bmpWidth >= bmpHeight)
+                    if (bmpWidth / bmpHeight >= 800.0 / 600)
                     {
                         w = 800;
                         h = (int)(800 * bmpHeight / bmpWidth);

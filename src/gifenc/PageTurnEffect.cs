@@ -149,9 +149,9 @@ namespace gifenc
 
             _PageTurnCanvas.Children.Add(CanvasTemp);
             // Example, width 161: the left half is 80 px at 0 and the right half 81 px at 81 - 1 =
-            // 80, together covering 0..160.
+            // 80, together covering 0..160; width 160: 80 px at 0 and 80 px at 80.
             if (isCeiling)
-                CanvasTemp.SetValue(Canvas.LeftProperty, left - 1);
+                CanvasTemp.SetValue(Canvas.LeftProperty, left - _pageturnCanvasWidth % 2);
             else
                 CanvasTemp.SetValue(Canvas.LeftProperty, left);
             CanvasTemp.SetValue(Canvas.TopProperty, 0.0);
@@ -320,12 +320,12 @@ namespace gifenc
         private WriteableBitmap BaseOnSaveSizeToAdjustSourceImages(WriteableBitmap wt)
         {
 
-            // Landscape or square pictures fill the output width and portrait ones the output
+            // Pictures at least as wide as the output, by ratio, fill the output width and others the output
             // height. The other side follows the aspect ratio, truncated to int. Example: 300x400
             // into 160x120 gives CH 120 and CW 90, centred at X 35, Y 0.
             double Rate =(double) wt.PixelWidth / wt.PixelHeight;
             int CW, CH;
-            if (wt.PixelWidth >= wt.PixelHeight)
+            if (Rate >= (double)_mainpage.OutputWidth / _mainpage.OutputHeight)
             {
                 CW = _mainpage.OutputWidth;
                 CH = (int)(CW / Rate);
