@@ -38,7 +38,11 @@ namespace GifPageTurnEffect
         {
             Strings strings = (App.Current as App)._ResourcesStrins;
 
-            if (e.Error == null && new StreamReader(e.Result).ReadToEnd() == "success")
+            string message = null;
+            if (e.Error == null)
+                using (StreamReader sr = new StreamReader(e.Result)) message = sr.ReadToEnd();
+
+            if (message == "success")
             {
                 using (IsolatedStorageFile appStore = IsolatedStorageFile.GetUserStoreForApplication())
                 using (StreamWriter writer = new StreamWriter(new IsolatedStorageFileStream("Data.txt", FileMode.Create, appStore)))

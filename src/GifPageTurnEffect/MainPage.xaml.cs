@@ -186,6 +186,7 @@ namespace GifPageTurnEffect
             {
                 StreamReader sr = new StreamReader(e.Result);
                 string message = sr.ReadToEnd();
+                sr.Close();
 
                 FindTitle(message);
             }
@@ -399,6 +400,7 @@ namespace GifPageTurnEffect
             {
                 if (_srcimages[i] == (SourceImage)lbSrcImages.SelectedItem)
                 {
+                    _srcimages[i].Src.Close();
                     _srcimages.RemoveAt(i);
                     ComputeImageSize();
                     imageShow.Source = null;
@@ -494,6 +496,7 @@ namespace GifPageTurnEffect
             {
                 StreamReader sr = new StreamReader(e.Result);
                 String message = sr.ReadToEnd();
+                sr.Close();
                 
                 if (message == "success")  saveGif();
                 else 
@@ -596,6 +599,7 @@ namespace GifPageTurnEffect
             dlg.FilterIndex = 1;
 
             Stream stream = null;
+            Stream s = null;
 
             bool? result = dlg.ShowDialog();
 
@@ -610,7 +614,7 @@ namespace GifPageTurnEffect
                     // creates the encoder
                     NGif.AnimatedGifEncoder e = new NGif.AnimatedGifEncoder(this);
                     // retrievies a stream to a file
-                    Stream s = dlg.OpenFile();
+                    s = dlg.OpenFile();
                     // starts the encoding process
                     e.Start(s);
                     // sets the transparent color
@@ -650,6 +654,7 @@ namespace GifPageTurnEffect
                 }
                 catch (Exception ex)
                 {
+                    if (s != null) s.Close();
                     MessageBox.Show(ex.Message);
                 }
             }
