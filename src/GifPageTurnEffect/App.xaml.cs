@@ -15,7 +15,7 @@ namespace GifPageTurnEffect
         /// <summary>
         /// Created in the App constructor, so before Application_Startup changes the UI culture.
         /// </summary>
-        public Strings _ResourcesStrins = new Strings();
+        public Strings _ResourcesStrings = new Strings();
 
         public App()
         {

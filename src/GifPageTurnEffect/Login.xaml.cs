@@ -36,7 +36,7 @@ namespace GifPageTurnEffect
 
         void webClient_OpenReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
-            Strings strings = (App.Current as App)._ResourcesStrins;
+            Strings strings = (App.Current as App)._ResourcesStrings;
 
             string message = null;
             if (e.Error == null)

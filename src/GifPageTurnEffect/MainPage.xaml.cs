@@ -27,7 +27,7 @@ namespace GifPageTurnEffect
     public partial class MainPage : UserControl,INotifyPropertyChanged
     {
         #region "Notify Property Changed Code"
-        private PropertyChangedEventHandler m;
+        private PropertyChangedEventHandler _propertyChanged;
 
         //the Event is now the delegate
         public event PropertyChangedEventHandler PropertyChanged
@@ -38,10 +38,10 @@ namespace GifPageTurnEffect
                 PropertyChangedEventHandler newValue;
                 do
                 {
-                    original = m;
+                    original = _propertyChanged;
                     newValue = (PropertyChangedEventHandler)Delegate.Combine(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref m, newValue, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref _propertyChanged, newValue, original) != original);
             }
             remove
             {
@@ -49,17 +49,17 @@ namespace GifPageTurnEffect
                 PropertyChangedEventHandler newValue;
                 do
                 {
-                    original = m;
+                    original = _propertyChanged;
                     newValue = (PropertyChangedEventHandler)Delegate.Remove(original, value);
                 }
-                while (System.Threading.Interlocked.CompareExchange(ref m, newValue, original) != original);
+                while (System.Threading.Interlocked.CompareExchange(ref _propertyChanged, newValue, original) != original);
             }
         }
 
         private void FirePropertyChanged(string property)
         {
-            if (m != null)
-                m(this, new PropertyChangedEventArgs(property));
+            if (_propertyChanged != null)
+                _propertyChanged(this, new PropertyChangedEventArgs(property));
         }
         #endregion 
 
@@ -263,8 +263,8 @@ namespace GifPageTurnEffect
                 ComputeImageSize();
 
 
-                //add white back groud
-                AddWhiteBackGroud();
+                //add white background
+                AddWhiteBackground();
             }
         }
 
@@ -409,7 +409,7 @@ namespace GifPageTurnEffect
             }
         }
 
-        private void AddWhiteBackGroud()
+        private void AddWhiteBackground()
         {
             #region "fix no backgroud issue caused by drafting"
             for (int i = 0; i < _srcimages.Count; i ++ )
@@ -485,12 +485,12 @@ namespace GifPageTurnEffect
             string strLoginURL = "http://www.gifservice.example/social-galleries/index.php/login2/" + strLogin;
 
             WebClient wb = new WebClient();
-            wb.OpenReadCompleted += new OpenReadCompletedEventHandler(webClient_OpenReadCompleted2);
+            wb.OpenReadCompleted += new OpenReadCompletedEventHandler(loginWebClient_OpenReadCompleted);
 
             wb.OpenReadAsync(new Uri(strLoginURL, UriKind.Absolute));
         }
 
-        void webClient_OpenReadCompleted2(object sender, OpenReadCompletedEventArgs e)
+        void loginWebClient_OpenReadCompleted(object sender, OpenReadCompletedEventArgs e)
         {
             if (e.Error == null)
             {
@@ -505,7 +505,7 @@ namespace GifPageTurnEffect
 
                     if (_bIsConnectHttp)
                     {
-                        String strMessage = ((App.Current as App)._ResourcesStrins).strLoginTips;
+                        String strMessage = ((App.Current as App)._ResourcesStrings).strLoginTips;
                         showMessageBox(strMessage);
                     }
                     else
@@ -660,12 +660,12 @@ namespace GifPageTurnEffect
             }
             if (chkIsUpLoad.IsChecked == true)
             {
-                int nUploadNmber = System.DateTime.Now.Second;
+                int nUploadNumber = System.DateTime.Now.Second;
                 if (stream != null)
                 {
                     if (stream.Length > 0)
                     {
-                        UploadImageWindow uploadWindow = new UploadImageWindow(nUploadNmber, stream, strUserName, strPassword);
+                        UploadImageWindow uploadWindow = new UploadImageWindow(nUploadNumber, stream, strUserName, strPassword);
                         uploadWindow.Show();
                     }
                 }
