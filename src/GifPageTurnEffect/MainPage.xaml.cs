@@ -315,11 +315,11 @@ namespace GifPageTurnEffect
         {
             if (lbSrcImages != null && lbSrcImages.SelectedItem != null)
             {
-                Double bmpWidth = (((SourceImage)lbSrcImages.SelectedItem).Wb as WriteableBitmap).PixelWidth;
-                Double bmpHeight = (((SourceImage)lbSrcImages.SelectedItem).Wb as WriteableBitmap).PixelHeight;
+                Double bmpWidth = ((SourceImage)lbSrcImages.SelectedItem).Wb.PixelWidth;
+                Double bmpHeight = ((SourceImage)lbSrcImages.SelectedItem).Wb.PixelHeight;
 
                 Image oldImage = new Image();
-                oldImage.Source = ((SourceImage)lbSrcImages.SelectedItem).Wb as WriteableBitmap;
+                oldImage.Source = ((SourceImage)lbSrcImages.SelectedItem).Wb;
 
                 double w, h;
                 if (bmpWidth >= 800 && bmpHeight <= 600)
@@ -329,7 +329,7 @@ namespace GifPageTurnEffect
                 }
                 else if (bmpHeight >= 600 && bmpWidth <= 800)
                 {
-                    w = (int)(600 / ((double)bmpHeight / bmpWidth));
+                    w = (int)(600 / (bmpHeight / bmpWidth));
                     h = 600;
                 }
                 else if (bmpWidth >= 800 && bmpHeight >= 600)
@@ -372,17 +372,17 @@ namespace GifPageTurnEffect
             if (_srcimages.Count == 0) return;
 
             #region "Compute Image Size"
-            _bitmapSizeRate = (double)(_srcimages[0].Wb as WriteableBitmap).PixelWidth / (double)(_srcimages[0].Wb as WriteableBitmap).PixelHeight;
+            _bitmapSizeRate = (double)_srcimages[0].Wb.PixelWidth / _srcimages[0].Wb.PixelHeight;
 
-            if ((_srcimages[0].Wb as WriteableBitmap).PixelWidth >= 640)
+            if (_srcimages[0].Wb.PixelWidth >= 640)
             {
                 _saveBitmapWidth = 640;
                 _saveBitmapHeight = (int)(640 / _bitmapSizeRate);
             }
             else
             {
-                _saveBitmapWidth = (_srcimages[0].Wb as WriteableBitmap).PixelWidth;
-                _saveBitmapHeight = (_srcimages[0].Wb as WriteableBitmap).PixelHeight;
+                _saveBitmapWidth = _srcimages[0].Wb.PixelWidth;
+                _saveBitmapHeight = _srcimages[0].Wb.PixelHeight;
             }
 
             GifWidth.Text = _saveBitmapWidth.ToString();
@@ -416,17 +416,14 @@ namespace GifPageTurnEffect
             {
                 Canvas canvas = new Canvas();
 
-                canvas.Background = new SolidColorBrush(Color.FromArgb((byte)255, (byte)255, (byte)255, (byte)255));
-                canvas.Width = (_srcimages[i].Wb as WriteableBitmap).PixelWidth;
-                canvas.Height = (_srcimages[i].Wb as WriteableBitmap).PixelHeight;
+                canvas.Background = new SolidColorBrush(Color.FromArgb(255, 255, 255, 255));
+                canvas.Width = _srcimages[i].Wb.PixelWidth;
+                canvas.Height = _srcimages[i].Wb.PixelHeight;
                 
-                WriteableBitmap wbepmty = new WriteableBitmap(canvas, null);
-                wbepmty.Invalidate();
-
                 Image img = new Image();
                 img.Source = _srcimages[i].Wb;
-                img.Width = (_srcimages[i].Wb as WriteableBitmap).PixelWidth;
-                img.Height = (_srcimages[i].Wb as WriteableBitmap).PixelHeight;
+                img.Width = _srcimages[i].Wb.PixelWidth;
+                img.Height = _srcimages[i].Wb.PixelHeight;
                 WriteableBitmap bWriteableBitmap = new WriteableBitmap(canvas, null);
                 bWriteableBitmap.Render(img, null);
                 bWriteableBitmap.Invalidate();
@@ -478,10 +475,7 @@ namespace GifPageTurnEffect
 
         public void Connect(String strUserName,String strUserPassword)
         {
-            string strUsername = strUserName;
-            string strUserpassword = strUserPassword;
-
-            string strLogin = string.Format("?username={0}&password={1}", Uri.EscapeDataString(strUsername ?? ""), Uri.EscapeDataString(strUserpassword ?? ""));
+            string strLogin = string.Format("?username={0}&password={1}", Uri.EscapeDataString(strUserName ?? ""), Uri.EscapeDataString(strUserPassword ?? ""));
             string strLoginURL = "http://www.gifservice.example/social-galleries/index.php/login2/" + strLogin;
 
             WebClient wb = new WebClient();
@@ -533,8 +527,6 @@ namespace GifPageTurnEffect
         {
             using (IsolatedStorageFile appStore = IsolatedStorageFile.GetUserStoreForApplication())
             {
-                var fileNames = appStore.GetFileNames();
-
                 IsolatedStorageFileStream AppData = new IsolatedStorageFileStream("Data.txt", System.IO.FileMode.OpenOrCreate, appStore);
 
                 StreamReader stream = new StreamReader(AppData);

@@ -131,12 +131,11 @@ namespace gifenc
             Image Img = new Image();
             Img.Source = CutBitmap(wtSource, index);
             Img.Stretch = Stretch.Fill;
-            // (double)(w / 2) divides as int before the cast, so the left half is floored and the
-            // right half rounded up.
+            // w / 2 divides as int, so the left half is floored and the right half rounded up.
             if (isCeiling)
                 Img.Width = Math.Ceiling((double)_pageturnCanvasWidth / 2);
             else
-                Img.Width = (double)(_pageturnCanvasWidth / 2);
+                Img.Width = _pageturnCanvasWidth / 2;
             Img.Height = _pageturnCanvasHeight;
 
             Canvas CanvasTemp = new Canvas();
@@ -144,7 +143,7 @@ namespace gifenc
             if (isCeiling)
                 CanvasTemp.Width = Math.Ceiling((double)_pageturnCanvasWidth / 2);
             else
-                CanvasTemp.Width = (double)(_pageturnCanvasWidth / 2);
+                CanvasTemp.Width = _pageturnCanvasWidth / 2;
             CanvasTemp.Height = _pageturnCanvasHeight;
 
             _PageTurnCanvas.Children.Add(CanvasTemp);
@@ -271,12 +270,12 @@ namespace gifenc
 
             Image ImgTemp1 = new Image();
             ImgTemp1.Source = wTemp;
-            ImgTemp1.Width = (double)(_pageturnCanvasWidth / 2);
+            ImgTemp1.Width = _pageturnCanvasWidth / 2;
             ImgTemp1.Height = _pageturnCanvasHeight;
             Canvas CanvasTemp2 = new Canvas();
             CanvasTemp2.Children.Add(ImgTemp1);
             ImgTemp1.Visibility = System.Windows.Visibility.Visible;
-            CanvasTemp2.Width = (double)(_pageturnCanvasWidth / 2);
+            CanvasTemp2.Width = _pageturnCanvasWidth / 2;
             CanvasTemp2.Height = _pageturnCanvasHeight;
             _PageTurnCanvas.Children.Add(CanvasTemp2);
             CanvasTemp2.Visibility = System.Windows.Visibility.Visible;
