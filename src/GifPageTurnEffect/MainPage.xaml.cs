@@ -194,13 +194,13 @@ namespace GifPageTurnEffect
 
         private void FindTitle(string strmsg)
         {
-            _IsFindTitle = strmsg.IndexOf("ALROLOR") < 0 ? false : true;
+            _IsFindTitle = strmsg.IndexOf("ALROLOR") >= 0;
              
 
-            _isAlrolor0 = strmsg.IndexOf("ALROLOR0") < 0 ? false : true;
-            _isAlrolor1 = strmsg.IndexOf("ALROLOR1") < 0 ? false : true;
-            _isAlrolor2 = strmsg.IndexOf("ALROLOR2") < 0 ? false : true;
-            _isAlrolor3 = strmsg.IndexOf("ALROLOR3") < 0 ? false : true;
+            _isAlrolor0 = strmsg.IndexOf("ALROLOR0") >= 0;
+            _isAlrolor1 = strmsg.IndexOf("ALROLOR1") >= 0;
+            _isAlrolor2 = strmsg.IndexOf("ALROLOR2") >= 0;
+            _isAlrolor3 = strmsg.IndexOf("ALROLOR3") >= 0;
 
             if (_isAlrolor0)
             {
@@ -619,7 +619,7 @@ namespace GifPageTurnEffect
                     e.SetSize(OutputWidth, OutputHeight);
 
 
-                    e.SetEffect(1);
+                    e.SetEffect(EffectNumber);
                     #region "replacing"
                     foreach (SourceImage srcImg in SrcImages)
                     {
